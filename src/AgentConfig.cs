@@ -37,6 +37,19 @@ public sealed partial class AgentConfig
     public int ListenPort { get; private set; }
     public static readonly int[] PortsDeSecours = { 8765, 28765, 38765 };
 
+    /// <summary>Valeurs par défaut, avant la lecture des fichiers de configuration.</summary>
+    private AgentConfig(string installDir, string userConfigDirectory)
+    {
+        UserConfigDirectory = userConfigDirectory;
+        UserConfigPath = Path.Combine(userConfigDirectory, "appsettings.json");
+        LegacyConfigPath = _legacyConfigPath = Path.Combine(installDir, "appsettings.json");
+        ListenPrefix = "http://127.0.0.1:8765/";
+        AllowedOrigins = new List<string>();
+        TokenVerifyUrl = "";
+        _rvgType = "auto";
+        _rvgExePath = _rvgArgs = _rvgWorkingDir = _rvgFileDataDir = _rvgDatabaseDir = "";
+    }
+
     /// <summary>Vue atomique utilisée par les nouveaux débuts d'acquisition : tous les
     /// paramètres proviennent d'un seul verrou, jamais d'une lecture champ par champ.</summary>
     public RvgLocalConfiguration GetRvgConfiguration()

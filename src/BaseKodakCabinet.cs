@@ -41,7 +41,7 @@ public static class BaseKodakCabinet
             }
             string? dossier = RechercheCabinet.DossierSurLecteur(racine, "PATIENTS.DBF", MotsBase);
             if (dossier != null)
-                return new Trouvaille(dossier, reseau ? OrigineTrouvaille.CaptureReseau : OrigineTrouvaille.Fichier);
+                return new Trouvaille(dossier, reseau ? OrigineTrouvaille.Reseau : OrigineTrouvaille.Disque);
         }
         return null;
     }

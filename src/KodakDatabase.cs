@@ -211,6 +211,9 @@ public static partial class KodakDatabase
         return rows;
     }
 
+    /// <summary>Les chiffres ASCII de la chaîne : « 1980-05-12 » donne « 19800512 », null donne "".</summary>
+    private static string DigitsOnly(string? s) => new((s ?? "").Where(char.IsAsciiDigit).ToArray());
+
     public static string Key(string? s)
     {
         if (string.IsNullOrEmpty(s)) return "";
