@@ -5,7 +5,7 @@ using Xunit;
 namespace Bridge.Tests;
 
 /// <summary>Job 5 : openRvg ouvre le logiciel d'imagerie sur le patient.</summary>
-public class LancementTests
+public class LancementTests : IDisposable
 {
     private static JsonObject OpenRvg(string id, string nom, string prenom, string? naissance = null) => new()
     {
@@ -13,67 +13,61 @@ public class LancementTests
         ["patient"] = new JsonObject { ["id"] = id, ["lastName"] = nom, ["firstName"] = prenom, ["birthDate"] = naissance },
     };
 
-    private static async Task<(Agent agent, Site site)> KodakConfigure(string kodak)
+    private Agent? _agent;
+
+    public void Dispose() => _agent?.Dispose();
+
+    /// <summary>L'agent démarré avec cette configuration RVG de l'utilisateur, et une session ouverte.</summary>
+    private async Task<Site> Session(JsonObject? rvg)
     {
-        string rvg = new JsonObject
-        {
-            ["rvg"] = new JsonObject { ["type"] = "kodak", ["exePath"] = Path.Combine(kodak, "TW.exe"), ["databaseDir"] = kodak },
-        }.ToJsonString();
-        Agent agent = await Banc.Demarrer(Banc.Config(Banc.PortLibre(), utilisateur: rvg));
-        Site site = await agent.Site();
+        _agent = await Banc.Demarrer(Banc.Config(Banc.PortLibre(), utilisateur: rvg?.ToJsonString()));
+        Site site = await _agent.Site();
         await site.Bonjour();
-        return (agent, site);
+        return site;
     }
+
+    private Task<Site> KodakConfigure(string kodak) => Session(new JsonObject
+    {
+        ["rvg"] = new JsonObject { ["type"] = "kodak", ["exePath"] = Path.Combine(kodak, "TW.exe"), ["databaseDir"] = kodak },
+    });
 
     [Fact]
     public async Task Kodak_PatientConnu_OuvertSurSonDossier()
     {
         string kodak = Banc.Kodak();
-        var (agent, site) = await KodakConfigure(kodak);
-        using (agent) using (site)
-        {
-            JsonNode r = await site.Demander(OpenRvg("12", "Dupont", "Jean", "1980-05-12"));
-            Assert.Equal("rvgLaunched", (string?)r["type"]);
-            Assert.Equal(Path.Combine(kodak, "H0000001"), (string?)r["patientFolder"]);
-            Assert.Equal($"{kodak} -P{kodak}/H0000001", Banc.Lancements(kodak).Single());
-        }
+        using Site site = await KodakConfigure(kodak);
+        JsonNode r = await site.Demander(OpenRvg("12", "Dupont", "Jean", "1980-05-12"));
+        Assert.Equal("rvgLaunched", (string?)r["type"]);
+        Assert.Equal(Path.Combine(kodak, "H0000001"), (string?)r["patientFolder"]);
+        Assert.Equal($"{kodak} -P{kodak}/H0000001", Banc.Lancements(kodak).Single());
     }
 
     [Fact]
     public async Task Kodak_PatientAbsent_NouveauDossierApresLePlusHaut_PuisReutilise()
     {
         string kodak = Banc.Kodak();
-        var (agent, site) = await KodakConfigure(kodak);
-        using (agent) using (site)
-        {
-            for (int i = 0; i < 2; i++)
-                Assert.Equal("rvgLaunched", (string?)(await site.Demander(OpenRvg("77", "Nouveau", "Marc", "2001-02-03")))["type"]);
-            Assert.All(Banc.Lancements(kodak, 2), l => Assert.Equal($"{kodak} -P{kodak}/H0000007 -NNouveau,Marc", l));
-        }
+        using Site site = await KodakConfigure(kodak);
+        for (int i = 0; i < 2; i++)
+            Assert.Equal("rvgLaunched", (string?)(await site.Demander(OpenRvg("77", "Nouveau", "Marc", "2001-02-03")))["type"]);
+        Assert.All(Banc.Lancements(kodak, 2), l => Assert.Equal($"{kodak} -P{kodak}/H0000007 -NNouveau,Marc", l));
     }
 
     [Fact]
     public async Task Kodak_Homonymes_OuvertSansPatient_Ambigu()
     {
         string kodak = Banc.Kodak();
-        var (agent, site) = await KodakConfigure(kodak);
-        using (agent) using (site)
-        {
-            JsonNode r = await site.Demander(OpenRvg("5", "Durand", "Paul", "1990-01-01"));
-            Assert.Equal("patient_ambiguous", (string?)r["code"]);
-            Assert.Equal(kodak + " ", Banc.Lancements(kodak).Single());
-        }
+        using Site site = await KodakConfigure(kodak);
+        JsonNode r = await site.Demander(OpenRvg("5", "Durand", "Paul", "1990-01-01"));
+        Assert.Equal("patient_ambiguous", (string?)r["code"]);
+        Assert.Equal(kodak + " ", Banc.Lancements(kodak).Single());
     }
 
     [Fact]
     public async Task Requete_SansIdentifiantNiNoms_BadRequest()
     {
-        var (agent, site) = await KodakConfigure(Banc.Kodak());
-        using (agent) using (site)
-        {
-            Assert.Equal("bad_request", (string?)(await site.Demander(OpenRvg("", "Dupont", "Jean")))["code"]);
-            Assert.Equal("bad_request", (string?)(await site.Demander(OpenRvg("9", "", "")))["code"]);
-        }
+        using Site site = await KodakConfigure(Banc.Kodak());
+        Assert.Equal("bad_request", (string?)(await site.Demander(OpenRvg("", "Dupont", "Jean")))["code"]);
+        Assert.Equal("bad_request", (string?)(await site.Demander(OpenRvg("9", "", "")))["code"]);
     }
 
     [Fact]
@@ -83,13 +77,10 @@ public class LancementTests
         string exe = Path.Combine(dossier, "QuickVision.exe");
         File.Move(Path.Combine(dossier, "TW.exe"), exe);
         string pont = Banc.Dossier();
-        string rvg = new JsonObject
+        using Site site = await Session(new JsonObject
         {
             ["rvg"] = new JsonObject { ["type"] = "owandy", ["exePath"] = exe, ["args"] = "/id={id} /nom={lastName} /dossier={folder}", ["fileDataDir"] = pont },
-        }.ToJsonString();
-        using Agent agent = await Banc.Demarrer(Banc.Config(Banc.PortLibre(), utilisateur: rvg));
-        using Site site = await agent.Site();
-        await site.Bonjour();
+        });
 
         JsonNode r = await site.Demander(OpenRvg("42", "Dupont", "Jean"));
         string dossierPatient = Path.Combine(pont, "H.RVG", "H0000042");
@@ -101,10 +92,7 @@ public class LancementTests
     [Fact]
     public async Task Simulation_FichierPontDansLesDonneesLocales()
     {
-        string rvg = new JsonObject { ["rvg"] = new JsonObject { ["simulate"] = true } }.ToJsonString();
-        using Agent agent = await Banc.Demarrer(Banc.Config(Banc.PortLibre(), utilisateur: rvg));
-        using Site site = await agent.Site();
-        await site.Bonjour();
+        using Site site = await Session(new JsonObject { ["rvg"] = new JsonObject { ["simulate"] = true } });
         JsonNode r = await site.Demander(OpenRvg("3", "Martin", "Claire"));
         string simulation = Path.Combine(Banc.DonneesLocales, "IxraTec", "simulation");
         Assert.Equal(Path.Combine(simulation, "H.RVG", "H0000003"), (string?)r["patientFolder"]);
@@ -115,9 +103,7 @@ public class LancementTests
     public async Task RienDeConfigureNiTrouve_RvgNotConfigured()
     {
         Banc.ViderBureau();
-        using Agent agent = await Banc.Demarrer();
-        using Site site = await agent.Site();
-        await site.Bonjour();
+        using Site site = await Session(null);
         Assert.Equal("rvg_not_configured", (string?)(await site.Demander(OpenRvg("3", "Martin", "Claire")))["code"]);
     }
 }
