@@ -135,22 +135,26 @@ internal static class Banc
     }
 
     /// <summary>Une configuration chargée comme au démarrage, depuis un appsettings.json d'installation.</summary>
-    public static AgentConfig Config(int port = 8765, string? verification = null, string? utilisateur = null)
-    {
-        string installation = Dossier();
-        File.WriteAllText(Path.Combine(installation, "appsettings.json"), new JsonObject
+    public static AgentConfig Config(int port = 8765, string? verification = null, string? utilisateur = null) =>
+        Charger(new JsonObject
         {
             ["listenPrefix"] = $"http://127.0.0.1:{port}/",
             ["allowedOrigins"] = new JsonArray(Origine),
             ["tokenVerifyUrl"] = verification ?? Verification(),
-        }.ToJsonString());
-        string racine = Dossier();
+        }, utilisateur);
+
+    /// <summary>AgentConfig.Load sur ce fichier d'installation et, s'il est donné, ce fichier utilisateur.</summary>
+    public static AgentConfig Charger(JsonObject installation, string? utilisateur = null, string? racine = null)
+    {
+        string dossier = Dossier();
+        racine ??= Dossier();
+        File.WriteAllText(Path.Combine(dossier, "appsettings.json"), installation.ToJsonString());
         if (utilisateur != null)
         {
             Directory.CreateDirectory(Path.Combine(racine, "IxraTec"));
             File.WriteAllText(Path.Combine(racine, "IxraTec", "appsettings.json"), utilisateur);
         }
-        return AgentConfig.Load(installation, racine);
+        return AgentConfig.Load(dossier, racine);
     }
 
     /// <summary>Démarre l'agent (BridgeServer) sur un port libre et attend qu'il écoute.</summary>

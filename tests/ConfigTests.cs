@@ -7,24 +7,11 @@ namespace Bridge.Tests;
 /// <summary>Règles de la configuration et de la base patients Kodak.</summary>
 public class ConfigTests
 {
-    private static AgentConfig Charger(JsonObject installation, JsonObject? utilisateur = null, string? racine = null)
-    {
-        string dossier = Banc.Dossier();
-        racine ??= Banc.Dossier();
-        File.WriteAllText(Path.Combine(dossier, "appsettings.json"), installation.ToJsonString());
-        if (utilisateur != null)
-        {
-            Directory.CreateDirectory(Path.Combine(racine, "IxraTec"));
-            File.WriteAllText(Path.Combine(racine, "IxraTec", "appsettings.json"), utilisateur.ToJsonString());
-        }
-        return AgentConfig.Load(dossier, racine);
-    }
-
     [Fact]
     public void Load_UtilisateurPrimeCleParCle_PrefixeInvalideRepliLoopback()
     {
-        AgentConfig c = Charger(new() { ["listenPrefix"] = "pas une url", ["allowedOrigins"] = new JsonArray("https://site.test/"), ["tokenVerifyUrl"] = "http://a/" },
-                                new() { ["tokenVerifyUrl"] = "http://b/" });
+        AgentConfig c = Banc.Charger(new() { ["listenPrefix"] = "pas une url", ["allowedOrigins"] = new JsonArray("https://site.test/"), ["tokenVerifyUrl"] = "http://a/" },
+                                      new JsonObject { ["tokenVerifyUrl"] = "http://b/" }.ToJsonString());
         Assert.Equal(("http://127.0.0.1:8765/", 8765), (c.ListenPrefix, c.ListenPort));
         Assert.Equal(["https://site.test"], c.AllowedOrigins);
         Assert.Equal("http://b/", c.TokenVerifyUrl);
@@ -35,11 +22,11 @@ public class ConfigTests
     {
         string kodak = Banc.Kodak(), racine = Banc.Dossier();
         var installation = new JsonObject { ["rvg"] = new JsonObject { ["type"] = "kodak", ["exePath"] = Path.Combine(kodak, "TW.exe") } };
-        AgentConfig c = Charger(installation, racine: racine);
+        AgentConfig c = Banc.Charger(installation, racine: racine);
         Assert.Equal(Path.Combine(kodak, "TW.exe"), (string?)JsonNode.Parse(File.ReadAllText(c.UserConfigPath))!["rvg"]!["exePath"]);
 
         File.WriteAllText(c.UserConfigPath, new JsonObject { ["rvg"] = new JsonObject { ["simulate"] = true } }.ToJsonString());
-        Charger(installation, racine: racine);
+        Banc.Charger(installation, racine: racine);
         Assert.Null(JsonNode.Parse(File.ReadAllText(c.UserConfigPath))!["rvg"]!["exePath"]);
     }
 
@@ -47,7 +34,7 @@ public class ConfigTests
     public void Enregistrer_RefusSelonLeTypeLExeEtLaBase_SinonEcrit()
     {
         string kodak = Banc.Kodak(), tw = Path.Combine(kodak, "TW.exe");
-        AgentConfig c = Charger(new());
+        AgentConfig c = Banc.Charger(new());
         string Refus(RvgLocalConfiguration r) { Assert.False(c.TrySaveRvgConfiguration(r, out string motif)); return motif; }
         Assert.Equal("Type de logiciel RVG non autorise.", Refus(new("inconnu", tw)));
         Assert.StartsWith("TW.exe est le logiciel Kodak", Refus(new("owandy", tw)));
