@@ -231,8 +231,9 @@ public sealed partial class AgentConfig
         var args = (value.Args ?? "").Trim();
         var workingDir = (value.WorkingDir ?? "").Trim();
         var fileDataDir = (value.FileDataDir ?? "").Trim();
-        // The trailing backslash is removed so saved paths compare equal to detected ones.
-        var databaseDir = (value.DatabaseDir ?? "").Trim().TrimEnd('\\');
+        // The trailing separator is removed so saved paths compare equal to detected ones; a drive
+        // root such as "K:\\" keeps its own.
+        var databaseDir = Path.TrimEndingDirectorySeparator((value.DatabaseDir ?? "").Trim());
         if (exePath.Length > 0)
         {
             if (!Path.IsPathFullyQualified(exePath) ||
@@ -381,8 +382,8 @@ public sealed partial class AgentConfig
         try
         {
             Directory.CreateDirectory(UserConfigDirectory);
-            // Only the rvg section is written; listener, origin and token settings stay in the
-            // legacy file, because a save replaces the whole user file.
+            // Only the rvg section is written; listener, origin and token settings already in the
+            // user file are copied back as they are.
             var document = new JsonObject
             {
                 ["rvg"] = new JsonObject
@@ -396,6 +397,9 @@ public sealed partial class AgentConfig
                     ["databaseDir"] = _rvgDatabaseDir
                 }
             };
+            if (ReadJson(UserConfigPath, "configuration utilisateur") is JsonObject ancien)
+                foreach (var (cle, valeur) in ancien)
+                    if (cle != "rvg") document[cle] = valeur?.DeepClone();
             // A unique temp name plus CreateNew keeps concurrent writers from sharing one file.
             var temp = Path.Combine(UserConfigDirectory, ".appsettings." + Guid.NewGuid().ToString("N") + ".tmp");
             try

@@ -255,8 +255,10 @@ public sealed class SettingsPage
         // when it is empty.
         if (lastName.Length == 0 || firstName.Length == 0) return null;
         string birthDate = Str(body, "birthDate");
-        // "reglages" fills the first field of RvgPatient for every patient built from this page.
-        return new RvgPatient("reglages", lastName, firstName, birthDate.Length == 0 ? null : birthDate);
+        // The page has no patient id: one is made from the names and the date, so each patient
+        // keeps his own Kodak folder number.
+        return new RvgPatient($"reglages-{KodakDatabase.Key(lastName)}-{KodakDatabase.Key(firstName)}-{KodakDatabase.Key(birthDate)}",
+                              lastName, firstName, birthDate.Length == 0 ? null : birthDate);
     }
 
     /// <summary>

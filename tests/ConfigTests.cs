@@ -47,6 +47,15 @@ public class ConfigTests
         Assert.Equal(("kodak", tw, kodak, kodak), ((string?)rvg["type"], (string?)rvg["exePath"], (string?)rvg["workingDir"], (string?)rvg["databaseDir"]));
     }
 
+    [Fact]
+    public void Enregistrer_GardeLesAutresReglagesDuFichierUtilisateur()
+    {
+        string kodak = Banc.Kodak();
+        AgentConfig c = Banc.Charger(new(), new JsonObject { ["allowedOrigins"] = new JsonArray("https://cabinet.test") }.ToJsonString());
+        Assert.True(c.TrySaveRvgConfiguration(new("kodak", Path.Combine(kodak, "TW.exe")), out _));
+        Assert.Equal(["https://cabinet.test"], Banc.Charger(new(), File.ReadAllText(c.UserConfigPath)).AllowedOrigins);
+    }
+
     [Theory]
     [InlineData("Dupont", "Jean", "1980-05-12", true, "", "H0000001")]
     [InlineData("le goff", "Anne", null, true, "", "H0000003")]

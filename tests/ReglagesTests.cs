@@ -62,4 +62,20 @@ public class ReglagesTests
         Assert.True((bool)(await Api(agent, "test"))["ok"]!);
         Assert.Equal(kodak + " ", Banc.Lancements(kodak, 2)[1]);
     }
+
+    [Fact]
+    public async Task Ouvrir_DeuxPatientsAbsents_ChacunSonDossier()
+    {
+        string kodak = Banc.Kodak();
+        using Agent agent = await Banc.Demarrer(Banc.Config(Banc.PortLibre(), utilisateur: new JsonObject
+        {
+            ["rvg"] = new JsonObject { ["type"] = "kodak", ["exePath"] = Path.Combine(kodak, "TW.exe"), ["databaseDir"] = kodak },
+        }.ToJsonString()));
+        await Api(agent, "open", new() { ["lastName"] = "Nouveau", ["firstName"] = "Marc" });
+        await Api(agent, "open", new() { ["lastName"] = "Autre", ["firstName"] = "Léa" });
+        string[] lancements = Banc.Lancements(kodak, 2);
+        // Les numéros attribués comptent pour toutes les bases : oubliés ici pour les autres tests.
+        File.Delete(Path.Combine(Banc.DonneesLocales, "IxraTec", "kodak-dossiers-crees.json"));
+        Assert.Equal(2, lancements.Select(l => l.Split(' ')[1]).Distinct().Count());
+    }
 }
