@@ -1,8 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
 
 namespace IxraTec;
 
@@ -79,7 +75,7 @@ public static class BaseKodakCabinet
             string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             if (!string.IsNullOrWhiteSpace(windows))
                 aLire.AddRange(RechercheCabinet.CheminsDesReglages(new[] { windows },
-                    f => MotsBase.Any(k => Path.GetFileNameWithoutExtension(f).StartsWith(k, System.StringComparison.OrdinalIgnoreCase))));
+                    f => MotsBase.Any(k => Path.GetFileNameWithoutExtension(f).StartsWith(k, StringComparison.OrdinalIgnoreCase))));
         }
 
         // Candidate folders come first, then paths cited in their settings, so a folder beside the
