@@ -14,7 +14,6 @@ public sealed partial class AgentConfig
     private string _rvgWorkingDir;
     private string _rvgFileDataDir;
     private bool _rvgSimulate;
-    private readonly string _legacyConfigPath;
 
     public string UserConfigDirectory { get; }
     public string UserConfigPath { get; }
@@ -42,7 +41,7 @@ public sealed partial class AgentConfig
     {
         UserConfigDirectory = userConfigDirectory;
         UserConfigPath = Path.Combine(userConfigDirectory, "appsettings.json");
-        LegacyConfigPath = _legacyConfigPath = Path.Combine(installDir, "appsettings.json");
+        LegacyConfigPath = Path.Combine(installDir, "appsettings.json");
         ListenPrefix = "http://127.0.0.1:8765/";
         AllowedOrigins = new List<string>();
         TokenVerifyUrl = "";
