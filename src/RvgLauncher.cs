@@ -11,19 +11,13 @@ public sealed record RvgLocalConfiguration(
     string FileDataDir = "",
     /// <summary>Mode simulation (sans logiciel réel), désactivé par défaut.</summary>
     bool Simulate = false,
-    string DatabaseDir = "")
-{
-    public string FileDataDir { get; } = FileDataDir;
-    public bool Simulate { get; } = Simulate;
-}
+    string DatabaseDir = "");
 
 public sealed record RvgDetectionResult(
     bool Found,
     RvgLocalConfiguration? Configuration,
     OrigineTrouvaille Origine = OrigineTrouvaille.Disque)
 {
-    public bool Found { get; } = Found;
-    public RvgLocalConfiguration? Configuration { get; } = Configuration;
     /// <summary>
     /// With no configuration, the path given to Trouvaille is an empty string.
     /// </summary>
@@ -32,8 +26,6 @@ public sealed record RvgDetectionResult(
 
 public sealed record RvgPatient(string Id, string LastName, string FirstName, string BirthDate)
 {
-    public string Id { get; } = Id;
-    public string BirthDate { get; } = BirthDate;
     public string FullName => $"{FirstName} {LastName}".Trim();
     public string DisplayName => $"{LastName} {FirstName}".Trim();
 }
@@ -164,7 +156,7 @@ public sealed class RvgLauncher
             // afin d'être collé (Ctrl+V) dans la recherche du logiciel.
             var copied = found is { Found: false } || (found is null && string.IsNullOrWhiteSpace(args))
                 ? PressePapiers.Copier(patient.DisplayName) : false;
-            var copiedName = copied ? patient.DisplayName : (string?)null;
+            var copiedName = copied ? patient.DisplayName : null;
             // The program has already started here, but the result is Ok=false so the caller shows
             // the message and code.
             if (found is { Found: false })
