@@ -14,14 +14,14 @@ public static class BaseKodakCabinet
         RvgDetector.MotsKodak.Concat(new[] { "tw" }).ToArray();
 
     /// <summary>Dernier recours uniquement : a appeler si les chemins memorises n'ont rien donne.</summary>
-    public static Trouvaille? Detecter(string nomExe)
+    public static Trouvaille? Detecter(string cheminExe)
     {
         // The timer starts before the installation search, so time spent there counts against the
         // drive-scan budget.
         Stopwatch chrono = Stopwatch.StartNew();
 
         // 1) Dossiers de l'installation + chemins connus.
-        string? depuisInstall = DepuisInstallation(nomExe);
+        string? depuisInstall = DepuisInstallation(cheminExe);
         if (depuisInstall != null)
             return new Trouvaille(depuisInstall, OrigineTrouvaille.Installation);
 
@@ -44,12 +44,12 @@ public static class BaseKodakCabinet
 
     // Le parametre facultatif remplace les dossiers de reglages et desactive
     // la lecture du dossier Windows.
-    public static string? DepuisInstallation(string nomExe, IEnumerable<string>? supplementaires = null)
+    public static string? DepuisInstallation(string cheminExe, IEnumerable<string>? supplementaires = null)
     {
         var candidats = new List<string>();
 
         // On part du dossier de l'executable, puis du dossier juste au-dessus.
-        string exe = (nomExe ?? "").Trim().Trim('"');
+        string exe = (cheminExe ?? "").Trim().Trim('"');
         if (exe.Length > 0)
         {
             string? depart = Path.GetDirectoryName(exe);

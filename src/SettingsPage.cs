@@ -299,7 +299,7 @@ public sealed class SettingsPage
     private static Task WriteJsonAsync(NetworkStream stream, string status, JsonObject body) => WriteAsync(stream, status, "application/json; charset=utf-8", body.ToJsonString());
 
     // En-tetes communs : pas de cache, pas d'inclusion en cadre, scripts et styles inline de la page seulement.
-    private const string CspHeader = "Cache-Control: no-store\r\nReferrer-Policy: no-referrer\r\nX-Frame-Options: DENY\r\nX-Content-Type-Options: nosniff\r\nContent-Security-Policy: default-src 'none'; script-src 'unsafe-inline'; style-src 'unsafe-inline'; img-src data:; connect-src 'self'; frame-ancestors 'none'\r\nConnection: close\r\n\r\n";
+    private const string CommonHeaders = "Cache-Control: no-store\r\nReferrer-Policy: no-referrer\r\nX-Frame-Options: DENY\r\nX-Content-Type-Options: nosniff\r\nContent-Security-Policy: default-src 'none'; script-src 'unsafe-inline'; style-src 'unsafe-inline'; img-src data:; connect-src 'self'; frame-ancestors 'none'\r\nConnection: close\r\n\r\n";
 
     private static async Task WriteAsync(NetworkStream stream, string status, string contentType, string body)
     {
@@ -309,7 +309,7 @@ public sealed class SettingsPage
         string head = $"HTTP/1.1 {status}\r\n" +
                       $"Content-Type: {contentType}\r\n" +
                       $"Content-Length: {data.Length}\r\n" +
-                      CspHeader;
+                      CommonHeaders;
         // The head is encoded as ASCII, so the status and content type must stay ASCII. The body
         // is sent separately as UTF-8.
         await stream.WriteAsync(Encoding.ASCII.GetBytes(head));
