@@ -179,7 +179,7 @@ public sealed class BridgeServer
                 case "hello":
                 {
                     string token = GetString(json, "token");
-                    // Only Valid marks the session authenticated; Invalid and Unavailable both
+                    // Only Valid marks the session authenticated; Invalid and Unreachable both
                     // close the socket, so a backend outage never lets a client through.
                     var verdict = await _tokens.ValidateAsync(token);
                     if (verdict == TokenVerdict.Valid)
@@ -203,7 +203,7 @@ public sealed class BridgeServer
                         await CloseAsync(ws);
                         return;
                     }
-                    else // Unavailable
+                    else // Unreachable
                     {
                         await SendErrorAsync(ws, "not_authenticated",
                             "Impossible de vérifier la session (backend injoignable).");

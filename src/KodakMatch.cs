@@ -4,7 +4,7 @@ namespace IxraTec;
 public sealed record KodakMatch(bool Found, string Code, string Message, string Numero = "", string Folder = "")
 {
     /// <summary>
-    /// Set only through init; none of the factories shown sets it.
+    /// Set only through init (KodakDatabase.Find, for a patient missing from the base); the factories leave it false.
     /// </summary>
     public bool Absent { get; init; }
 
