@@ -32,6 +32,9 @@ internal static class Banc
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Maison, ".config"));
         Directory.CreateDirectory(DonneesLocales);
         Directory.CreateDirectory(Bureau);
+        // Comme Program.Main : les recherches bornées attendent sur le pool, qui ne doit pas manquer de threads.
+        ThreadPool.GetMinThreads(out int travail, out int entreesSorties);
+        ThreadPool.SetMinThreads(Math.Max(travail, 32), Math.Max(entreesSorties, 32));
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Maison, true); } catch { } };
     }
 
